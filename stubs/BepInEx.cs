@@ -56,15 +56,17 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly string path;
+        private readonly List<string> lines;
 
+        // The file is read once; each default that Bind adds is written back to it.
         public ConfigFile(string path)
         {
             this.path = path;
+            lines = File.Exists(path) ? new List<string>(File.ReadAllLines(path)) : new List<string>();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var lines = File.Exists(path) ? new List<string>(File.ReadAllLines(path)) : new List<string>();
             int at = lines.IndexOf("[" + section + "]");
             int end = lines.Count;
             if (at >= 0)
