@@ -27,6 +27,7 @@ public class QuotaReward : BaseUnityPlugin
         public int LastSeenQuota = 0;
         public int LastSeenDay = 0;
         public bool Loaded = false;
+        public string LoadedPath;
     }
 
     /// <summary>
@@ -223,8 +224,8 @@ public class QuotaReward : BaseUnityPlugin
         }
 
         // If no save path is available yet, Loaded stays false and loading is retried on the next
-        // call.
-        if (!data.Loaded)
+        // call. Another save slot's path loads that slot's file.
+        if (!data.Loaded || data.LoadedPath != GetSavePath(clientId))
             LoadShield(clientId);
 
         return data;
@@ -267,6 +268,7 @@ public class QuotaReward : BaseUnityPlugin
         string path = GetSavePath(clientId);
         if (path == null)
             return;
+        data.LoadedPath = path;
 
         // With no file there is a fresh zero state. It is marked Loaded so the disk is not checked
         // every frame.

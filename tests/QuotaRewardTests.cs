@@ -139,6 +139,12 @@ public class QuotaRewardTests
         var loaded = QuotaReward.GetShield(7);
         Assert.Equal((80, 80, 4, 2), (loaded.Max, loaded.Current, loaded.LastSeenQuota, loaded.LastSeenDay));
         Assert.Equal(shared, HostMax.Value);
+
+        // Another save slot with the same client id loads that slot's file.
+        GameNetworkManager.Instance.currentSaveFileName = "Save3";
+        File.WriteAllText(SavePath("Save3", 7), "40|1|2|1");
+        loaded = QuotaReward.GetShield(7);
+        Assert.Equal((40, 40, 2, 1), (loaded.Max, loaded.Current, loaded.LastSeenQuota, loaded.LastSeenDay));
     }
 
     [Fact]
