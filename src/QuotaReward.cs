@@ -111,12 +111,12 @@ public class QuotaReward : BaseUnityPlugin
     {
         if (!GameNetworkManager.Instance.isHostingGame) return;
 
-        var petData = GetShield(clientId);
+        var data = GetShield(clientId);
         int quota = TimeOfDay.Instance.timesFulfilledQuota;
 
-        if (petData.LastSeenQuota != quota)
+        if (data.LastSeenQuota != quota)
         {
-            petData.LastSeenQuota = quota;
+            data.LastSeenQuota = quota;
 
             // Example: 3 quotas × 25 = 75. 30 quotas × 25 = 750, capped to 500. Current is
             // refilled to the new max.
@@ -126,18 +126,18 @@ public class QuotaReward : BaseUnityPlugin
                 ShieldMaxLimit.Value
             );
 
-            petData.Max = newMax;
-            petData.Current = newMax;
+            data.Max = newMax;
+            data.Current = newMax;
 
             SaveShield(clientId);
             Debug.Log($"[QuotaReward] Quota reward → " + 
-                     $"Quota: {quota} | Max: {petData.Max} | ClientId: {clientId}");
+                     $"Quota: {quota} | Max: {data.Max} | ClientId: {clientId}");
         }
 
         // Host always updates the shared variable
-        if (hostShieldMax != null && hostShieldMax.Value != petData.Max)
+        if (hostShieldMax != null && hostShieldMax.Value != data.Max)
         {
-            hostShieldMax.Value = petData.Max;
+            hostShieldMax.Value = data.Max;
         }
     }
 
@@ -150,36 +150,36 @@ public class QuotaReward : BaseUnityPlugin
         if (GameNetworkManager.Instance.isHostingGame)
             return;
 
-        var petData = GetShield(clientId);
+        var data = GetShield(clientId);
 
         if (hostShieldMax == null) return;
 
         int hostMax = hostShieldMax.Value;
 
         // Only sync MAX from host. Current is tracked and saved locally by the client.
-        if (petData.Max != hostMax)
+        if (data.Max != hostMax)
         {
-            int oldMax = petData.Max;
-            petData.Max = hostMax;
+            int oldMax = data.Max;
+            data.Max = hostMax;
 
             // A client's first sync (old max 0) or a raised max refills the shield. A lowered max
             // only clamps Current down to it.
             if (oldMax == 0)
             {
-                petData.Current = petData.Max;
+                data.Current = data.Max;
             }
-            else if (petData.Max > oldMax)
+            else if (data.Max > oldMax)
             {
-                petData.Current = petData.Max;
+                data.Current = data.Max;
             }
-            else if (petData.Current > petData.Max)
+            else if (data.Current > data.Max)
             {
-                petData.Current = petData.Max;
+                data.Current = data.Max;
             }
 
             SaveShield(clientId);
             Debug.Log($"[QuotaReward] Client {clientId} synced shield from host: " +
-                     $"{petData.Current}/{petData.Max}");
+                     $"{data.Current}/{data.Max}");
         }
     }
 
@@ -189,20 +189,20 @@ public class QuotaReward : BaseUnityPlugin
 
     void HandleDayReset(ulong clientId)
     {
-        var petData = GetShield(clientId);
+        var data = GetShield(clientId);
 
         int day = TimeOfDay.Instance.daysUntilDeadline;
 
         // Any change in daysUntilDeadline counts as a new day, including the jump back up when a
         // new quota starts. The first read after a fresh state also refills, since LastSeenDay
         // starts at 0.
-        if (day != petData.LastSeenDay)
+        if (day != data.LastSeenDay)
         {
-            petData.LastSeenDay = day;
+            data.LastSeenDay = day;
 
-            if (petData.Max > 0)
+            if (data.Max > 0)
             {
-                petData.Current = petData.Max;
+                data.Current = data.Max;
                 SaveShield(clientId);
                 Debug.Log($"[QuotaReward] Day reset → Shield healed | ClientId: {clientId}");
             }
